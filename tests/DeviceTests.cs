@@ -22,12 +22,12 @@ namespace weltetra.reader.api.Tests
 
         private readonly List<Process> processes = new List<Process>();
         private readonly List<ReaderEventArgs> events = new List<ReaderEventArgs>();
+        private readonly string link = Path.Combine(Path.GetTempPath(), "reader-" + Guid.NewGuid().ToString("N"));
         protected readonly string port;
         protected readonly Reader reader;
 
         protected DeviceTest(PacketType packetType = PacketType.Default, bool standIn = true)
         {
-            string link = Path.Combine(Path.GetTempPath(), "reader-" + Guid.NewGuid().ToString("N"));
             port = link + "-host";
             Start("socat", "pty,raw,echo=0,link=" + link + "-device pty,raw,echo=0,link=" + port);
             for (int i = 0; i < 100 && !(File.Exists(port) && File.Exists(link + "-device")); i++)
@@ -61,6 +61,8 @@ namespace weltetra.reader.api.Tests
             {
                 process.Kill();
             }
+            File.Delete(port);
+            File.Delete(link + "-device");
         }
 
         protected void Connect()
