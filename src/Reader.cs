@@ -576,6 +576,11 @@ namespace weltetra.reader.api
                             watch.Start();
                         }
                     }
+                    else if (bResponseRequired)
+                    {
+                        // A packet that could not be written times out as an unanswered one does.
+                        watch.Start();
+                    }
                 }
             }
 
@@ -989,11 +994,12 @@ namespace weltetra.reader.api
 
         /// <summary>
         /// For example, code 0x70 with value 200 gives "lp 200". The same text is built for either
-        /// packetType, and currentEvent is left unchanged, so the reply carries the kind of the
-        /// previous request.
+        /// packetType, and the reply is raised as Command.
         /// </summary>
         private void SetSetting(byte code, int value)
         {
+            currentEvent = ReaderEventKind.Command;
+
             string cmd = "l" + Convert.ToChar(code) + " " + value.ToString();
             byte[] payload = Encoding.ASCII.GetBytes(cmd);
 

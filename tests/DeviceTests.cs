@@ -268,9 +268,12 @@ namespace weltetra.reader.api.Tests
         public void EachSettingCodeReachesItsOwnSetting()
         {
             Connect();
-            Assert.Equal("01", Text(Answer(() => reader.SetPower(200))));
+            ReadTagIds();
+            ReaderEventArgs e = Answer(() => reader.SetPower(200));
+            Assert.Equal(ReaderEventKind.Command, e.Kind);
+            Assert.Equal("01", Text(e));
             Assert.Equal("01", Text(Answer(() => reader.SetQValue(7))));
-            ReaderEventArgs e = Answer(() => reader.GetPower());
+            e = Answer(() => reader.GetPower());
             Assert.Equal(ReaderEventKind.Power, e.Kind);
             Assert.Equal("200", Text(e));
             e = Answer(() => reader.GetQValue());
