@@ -1081,11 +1081,11 @@ namespace weltetra.reader.api
 
             for (int i = 0; i < hex.Length; i += 2)
             {
-                char tmp1 = hex[i];
-                char tmp2 = hex[i + 1];
-                byte num1 = (byte)((tmp1 >= 'A') ? tmp1 - 'A' + 10 : tmp1 - '0');
-                byte num2 = (byte)((tmp2 >= 'A') ? tmp2 - 'A' + 10 : tmp2 - '0');
-                buffer[i >> 1] = (byte)((num1 << 4) + num2);
+                char highDigit = hex[i];
+                char lowDigit = hex[i + 1];
+                byte highNibble = (byte)((highDigit >= 'A') ? highDigit - 'A' + 10 : highDigit - '0');
+                byte lowNibble = (byte)((lowDigit >= 'A') ? lowDigit - 'A' + 10 : lowDigit - '0');
+                buffer[i >> 1] = (byte)((highNibble << 4) + lowNibble);
             }
 
             Decoder decoder = Encoding.UTF8.GetDecoder();
@@ -1093,8 +1093,7 @@ namespace weltetra.reader.api
             char[] charBuffer = new char[size];
             size = decoder.GetChars(buffer, 0, buffer.Length, charBuffer, 0);
 
-            string result = new String(charBuffer);
-            return result;
+            return new String(charBuffer);
         }
         #endregion
         #endregion
