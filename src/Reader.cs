@@ -213,8 +213,7 @@ namespace weltetra.reader.api
         public static bool AwakeSeries(ModelType modelType, PacketType packetType)
         {
             return ((modelType == ModelType.NL_RD400 || modelType == ModelType.NL_RD600 || modelType == ModelType.NL_RF300)
-                || (modelType == ModelType.NL_RM100 && packetType == PacketType.Default))
-                ? true : false;
+                || (modelType == ModelType.NL_RM100 && packetType == PacketType.Default));
         }
 
         private ReaderState readerState = ReaderState.None;
@@ -253,12 +252,12 @@ namespace weltetra.reader.api
 
         public bool IsHandling
         {
-            get { return ((GetReaderState() & ReaderState.Handling) > 0) ? true : false; }
+            get { return (GetReaderState() & ReaderState.Handling) > 0; }
         }
 
         public bool IsInventorying
         {
-            get { return ((GetReaderState() & ReaderState.Inventorying) > 0) ? true : false; }
+            get { return (GetReaderState() & ReaderState.Inventorying) > 0; }
         }
         #endregion
 
@@ -306,7 +305,7 @@ namespace weltetra.reader.api
         {
             get
             {
-                return (this.timer != null && this.timer.Enabled) ? true : false;
+                return this.timer != null && this.timer.Enabled;
             }
         }
         #endregion
@@ -518,8 +517,7 @@ namespace weltetra.reader.api
                     if (nReceive > 0)
                     {
 
-                        bool analyzable = Analyzable(nReceive);
-                        if (analyzable == false)
+                        if (Analyzable(nReceive) == false)
                         {
                             // Start does nothing on a running Stopwatch, so the limit counts from
                             // the first pending byte or from the send, not from the latest byte.
@@ -692,12 +690,9 @@ namespace weltetra.reader.api
         /// </summary>
         private void AddPacket(byte[] payload, int length, bool bResponseRequired)
         {
-            PACKET pk;
-
             lock (lockOfPackets)
             {
-                pk = new PACKET(this.packetType, payload, length, bResponseRequired);
-                packets.Add(pk);
+                packets.Add(new PACKET(this.packetType, payload, length, bResponseRequired));
             }
         }
 
@@ -711,8 +706,7 @@ namespace weltetra.reader.api
                 nLength = 0;
                 if (packets.Count > 0)
                 {
-                    PACKET pk;
-                    pk = packets[0];
+                    PACKET pk = packets[0];
                     bResponseRequired = pk.bResponseRequired;
                     nLength = pk.packet.Length;
                     // The framed packet must fit sndBuf (5120 bytes); the largest built here is
@@ -1060,9 +1054,7 @@ namespace weltetra.reader.api
 
             string epcHeader = (nRem == 0) ? String.Format("{0:X}800", wordCount - 1) : String.Format("{0:X}000", wordCount);
 
-            epcHex = epcHeader + epcHex;
-
-            return epcHex;
+            return epcHeader + epcHex;
         }
 
         /// <summary>
