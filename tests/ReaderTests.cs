@@ -10,7 +10,7 @@ using Xunit;
 namespace weltetra.reader.api.Tests
 {
     /// <summary>
-    /// The jobs that need no serial line.
+    /// The calls that need no serial line.
     /// </summary>
     public class ReaderTests
     {
